@@ -1,5 +1,4 @@
 using System.Numerics;
-using Primavera.Scheduling;
 
 namespace Scheduling.Simd
 {
@@ -16,19 +15,19 @@ namespace Scheduling.Simd
             // Sized to Vector<int>.Count, which varies by hardware, so the vector constructor
             // reads the whole array.
             AscendingBuffer = new int[Vector<int>.Count];
-            for (var i = 0; i < Calendars.AscendingBuffer.Length; i++)
+            for (var i = 0; i < AscendingBuffer.Length; i++)
             {
-                Calendars.AscendingBuffer[i] = i;
+                AscendingBuffer[i] = i;
             }
-            AscendingVector = new Vector<int>(Calendars.AscendingBuffer);
+            AscendingVector = new Vector<int>(AscendingBuffer);
 
             DescendingBuffer = new int[Vector<int>.Count];
-            for (var i = 0; i < Calendars.DescendingBuffer.Length; i++)
+            for (var i = 0; i < DescendingBuffer.Length; i++)
             {
                 // Lane 0 holds zero, not -1: with four lanes the values are 0, -1, -2, -3.
-                Calendars.DescendingBuffer[i] = -i;
+                DescendingBuffer[i] = -i;
             }
-            DescendingVector = new Vector<int>(Calendars.DescendingBuffer);
+            DescendingVector = new Vector<int>(DescendingBuffer);
         }
     }
 }
