@@ -1,5 +1,6 @@
-// Stand-in for the vendor's servers, which can't be had here: serves the license web service and
-// the Flex verification service on 127.0.0.1 at the port it is given, until its input closes.
+// Stand-in for the vendor's servers, which can't be had here: serves the license web service, the
+// Flex verification service and the telemetry log collector on 127.0.0.1 at the port it is given,
+// until its input closes.
 using Stubs;
 
 if (args.Length != 1 || !int.TryParse(args[0], out var port)) {

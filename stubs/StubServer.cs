@@ -9,6 +9,7 @@ namespace Stubs;
 public sealed class StubServer : IDisposable {
     static readonly JsonSerializerOptions jsonOptions = new(JsonSerializerDefaults.Web);
     readonly HttpListener listener = new();
+    readonly LogCollector collector = new();
 
     public StubServer(int port) {
         Address = new Uri($"http://127.0.0.1:{port}/");
@@ -18,6 +19,16 @@ public sealed class StubServer : IDisposable {
     }
 
     public Uri Address { get; }
+
+    /// <summary>
+    /// The address the telemetry log collector takes batches at.
+    /// </summary>
+    public Uri SubmitLogsEndpoint => new(Address, LogCollector.Path);
+
+    /// <summary>
+    /// Each batch POSTed to the collector, in the order they came.
+    /// </summary>
+    public IReadOnlyList<string> SubmittedBatches => collector.Batches;
 
     async Task serve() {
         while (listener.IsListening) {
@@ -39,16 +50,21 @@ public sealed class StubServer : IDisposable {
         }
         int status;
         object? reply;
-        try {
-            var request = body == "" ? default : JsonDocument.Parse(body).RootElement;
-            (status, reply) = context.Request.Url!.AbsolutePath switch {
-                "/wasKeyRenewed" => LicenseServices.WasKeyRenewed(request, Address),
-                "/activationKeys" => LicenseServices.ActivationKeys(request),
-                "/verifyFlex" => LicenseServices.VerifyFlex(request),
-                _ => (404, null),
-            };
-        } catch (JsonException) {
-            (status, reply) = (400, null);
+        var path = context.Request.Url!.AbsolutePath;
+        if (path == LogCollector.Path) {
+            (status, reply) = collector.Take(context.Request.HttpMethod, body);
+        } else {
+            try {
+                var request = body == "" ? default : JsonDocument.Parse(body).RootElement;
+                (status, reply) = path switch {
+                    "/wasKeyRenewed" => LicenseServices.WasKeyRenewed(request, Address),
+                    "/activationKeys" => LicenseServices.ActivationKeys(request),
+                    "/verifyFlex" => LicenseServices.VerifyFlex(request),
+                    _ => (404, null),
+                };
+            } catch (JsonException) {
+                (status, reply) = (400, null);
+            }
         }
         response.StatusCode = status;
         if (reply != null) {

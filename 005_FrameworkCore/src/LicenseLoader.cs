@@ -1,6 +1,6 @@
 using System.Runtime.CompilerServices;
 using KeyLibrary;
-using KeyLibrary.FlexValidator;
+using static KeyLibrary.FlexValidator;
 using KeyLibrary.New;
 using Serilog;
 
@@ -138,7 +138,7 @@ public sealed class LicenseLoader
 		if (state == null) throw new ArgumentNullException(nameof(state));
 
 		var key = state.ActiveKey;
-		if (key == null || key.LicenseType != LicenseTypes.Flex)
+		if (key == null || key.LicenseType != LicenseTypes.FlexSubscription)
 			return (FlexCheck.NotFlex, null);
 
 		// VerifyAsync takes no token, so cancellation is only checked before and after the call.
