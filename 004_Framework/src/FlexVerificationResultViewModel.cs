@@ -6,6 +6,7 @@ using KeyLibrary.New;
 using Log = Serilog.Log;
 using Process = System.Diagnostics.Process;
 using Framework.Views;
+using DelegateCommand = KeyLibrary.New.LicensingVM.DelegateCommand;
 
 namespace Framework;
 

@@ -123,7 +123,7 @@ public sealed class LicenseDialogs
 
     public bool CheckLicense( object dialogOwnerWindow, bool alwaysShowDialog = false, bool showTelemetryPromptOnFirstKeyInstallation = true ) {
         // An active flex key is verified again on every call, even when no dialog would be shown.
-        if ( licenseVm.ActiveKey != null && licenseVm.ActiveKey.LicenseType == KeyLibrary.LicenseTypes.FLEX ) {
+        if ( licenseVm.ActiveKey != null && licenseVm.ActiveKey.LicenseType == KeyLibrary.LicenseTypes.FlexSubscription ) {
             if ( !CheckFlexLicense( dialogOwnerWindow, licenseVm.ActiveKey.RawKey, licenseVm.Licensing.NameEntry, licenseVm.Licensing.EmailEntry, machineId.ToString(), product.ToString() ) )
                 return false;
         }
@@ -148,15 +148,15 @@ public sealed class LicenseDialogs
 
         // An unchanged non-flex key needs nothing more. A flex key is verified again even when it
         // is unchanged.
-        if ( oldLicenseKey == licenseVm.ActiveKey?.RawKey && licenseVm.ActiveKey?.LicenseType != KeyLibrary.LicenseTypes.FLEX ) {
+        if ( oldLicenseKey == licenseVm.ActiveKey?.RawKey && licenseVm.ActiveKey?.LicenseType != KeyLibrary.LicenseTypes.FlexSubscription ) {
             // nothing to do 
         } else {
-            if ( licenseVm.ActiveKey.LicenseType == KeyLibrary.LicenseTypes.FLEX ) {
+            if ( licenseVm.ActiveKey.LicenseType == KeyLibrary.LicenseTypes.FlexSubscription ) {
                 if ( !CheckFlexLicense( dialogOwnerWindow, licenseVm.ActiveKey.RawKey, licenseVm.Licensing.NameEntry, licenseVm.Licensing.EmailEntry, machineId.ToString(), product.ToString() ) )
                     return false;
             }
             // The session's identity follows the new key, or null if the key was removed.
-            Session.ChangeIdentity( licenseVm.ActiveKey?.RawKey );
+            Session.ChangeIdentity( licenseVm.ActiveKey?.RawKey, licenseVm.Licensing.CurrentLicenseActivationId );
             Serilog.Log.Information( "user changed license from {oldLicenseKey} to {licenseKey}", oldLicenseKey ?? "[none]", licenseVm.ActiveKey?.RawKey ?? "[none]" );
         }
 

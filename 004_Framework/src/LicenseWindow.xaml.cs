@@ -1,0 +1,17 @@
+using System.Windows;
+
+namespace Framework.Views;
+
+/// <summary>
+/// The license window: one panel a licensing screen, and the telemetry and about screens.
+/// </summary>
+public partial class LicenseWindow : Window
+{
+    public LicenseWindow() {
+        InitializeComponent();
+    }
+
+    private void continueClicked( object sender, RoutedEventArgs e ) {
+        ( (LicenseViewModel)DataContext ).IsTelemetryScreenVisible = false;
+    }
+}
