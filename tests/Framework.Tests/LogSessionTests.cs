@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
 using Framework.Core;
+using Framework.Logging;
 using KeyLibrary;
 
 namespace Framework.Tests;
@@ -89,5 +90,18 @@ public class LogSessionTests : IDisposable {
         withMessage(collected(), "sent");
         Assert.DoesNotContain(collected(), e => e.GetProperty("@mt").GetString() == "kept");
         withMessage(fileEvents(session), "kept");
+    }
+
+    [Fact]
+    public async Task ASessionThatNeverStoppedIsReportedOnceByTheNextOne() {
+        Directory.CreateDirectory(folders.LogDirectory);
+        LogSystem next() => new(folders.LogDirectory, null, null, machineId.ToString(), "Planner", false, null, Stub.Server.SubmitLogsEndpoint, false);
+        var unclean = next();
+        unclean.Flush();
+
+        var stopped = next();
+        Assert.Equal(unclean.SessionId, Assert.Single(stopped.UncleanlyEndedSessions).endedSessionId);
+        await stopped.StopAndFlush(CancellationToken.None);
+        Assert.Empty(next().UncleanlyEndedSessions);
     }
 }
