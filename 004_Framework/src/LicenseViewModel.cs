@@ -80,6 +80,11 @@ public class LicenseViewModel : ViewModel, ILicensingDependencies
         set => SetField( ref isAboutScreenVisible, value );
     }
 
+    /// <summary>
+    /// True when the window shows the telemetry or about screen on its own, without the licensing workflow.
+    /// </summary>
+    public bool IsShownOnItsOwn => promptModes == TelemetryPromptModes.ShowOnly;
+
     public string? AppVersion {
         get => appVersion;
         set => SetField( ref appVersion, value );

@@ -12,6 +12,10 @@ public partial class LicenseWindow : Window
     }
 
     private void continueClicked( object sender, RoutedEventArgs e ) {
-        ( (LicenseViewModel)DataContext ).IsTelemetryScreenVisible = false;
+        var viewModel = (LicenseViewModel)DataContext;
+        if ( viewModel.IsShownOnItsOwn )
+            Close();
+        else
+            viewModel.IsTelemetryScreenVisible = false;
     }
 }

@@ -15,10 +15,13 @@ public class AppManagerTests {
 
     static AppManagerTests() {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder);
-        var folders = BelrovelFolders.ForCurrentUser("telemetry");
+        viewModel(BelrovelFolders.ForCurrentUser("telemetry")).IsTelemetryEnabled = false;
+    }
+
+    static LicenseViewModel viewModel(BelrovelFolders folders) {
         folders.EnsureCreated();
-        new LicenseViewModel("telemetry", Products.Planner, new FileLicenseStore(folders.LicenseFilePath), new BelrovelLicenseService(Stub.Server.Address),
-            folders.TelemetrySwitchPath, new LicenseWindowFactory(), "", Guid.NewGuid().ToString(), new LoggerConfiguration().CreateLogger()).IsTelemetryEnabled = false;
+        return new LicenseViewModel("telemetry", Products.Planner, new FileLicenseStore(folders.LicenseFilePath), new BelrovelLicenseService(Stub.Server.Address),
+            folders.TelemetrySwitchPath, new LicenseWindowFactory(), "", Guid.NewGuid().ToString(), new LoggerConfiguration().CreateLogger());
     }
 
     static string newAppName() => "App-" + Guid.NewGuid().ToString("N");
@@ -31,6 +34,20 @@ public class AppManagerTests {
         Assert.Throws<ArgumentException>(() => new AppManager(Products.Planner, "1.2.3", " ", "https://support.example/"));
         Assert.Throws<ArgumentException>(() => new AppManager(Products.Planner, "", appName, "https://support.example/"));
         Assert.False(Directory.Exists(BelrovelFolders.ForCurrentUser(appName).AppDirectory));
+    }
+
+    /// <summary>
+    /// Under a vendor folder of its own, so the other tests' choice stays off.
+    /// </summary>
+    [Fact]
+    public void TelemetryIsOnUntilTheUserTurnsItOffAndTheChoiceIsKept() {
+        var folders = new BelrovelFolders(Path.Combine(dataFolder, "choice"), "telemetry");
+        var licenseViewModel = viewModel(folders);
+        Assert.True(UsageDataSettings.Load(folders).Transmit);
+        licenseViewModel.IsTelemetryEnabled = false;
+        Assert.False(UsageDataSettings.Load(folders).Transmit);
+        licenseViewModel.IsTelemetryEnabled = true;
+        Assert.True(UsageDataSettings.Load(folders).Transmit);
     }
 
     [Fact]

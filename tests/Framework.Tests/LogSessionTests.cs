@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Text.Json;
 using Framework.Core;
 using Framework.Logging;
@@ -74,9 +73,7 @@ public class LogSessionTests : IDisposable {
         Assert.Equal("KEY-1", ended.GetProperty("licenseKey").GetString());
         Assert.Equal("Planner", ended.GetProperty("product").GetString());
 
-        var again = Stopwatch.StartNew();
-        await session.CloseAsync();
-        Assert.True(again.ElapsedMilliseconds < 100);
+        Assert.True(session.CloseAsync().IsCompleted);
     }
 
     [Fact]
