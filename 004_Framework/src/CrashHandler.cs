@@ -279,10 +279,13 @@ public static class CrashHandler
             }
 
             //
-            // Already done, or too late to take back out of the queue
+            // Already done, or too late to take back out of the queue: it started after the wait
+            // ended, so block until its window is closed.
             //
-            if ( status == DispatcherOperationStatus.Completed || !operation.Abort() )
+            if ( status == DispatcherOperationStatus.Completed || !operation.Abort() ) {
+                operation.Wait();
                 return;
+            }
         }
 
         // No dispatcher to use, so the window gets a thread of its own
