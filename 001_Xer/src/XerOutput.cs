@@ -5,6 +5,6 @@ namespace Xer
         /// <summary>
         /// Carriage return plus line feed; array contents stay writable, so never modify.
         /// </summary>
-        internal static readonly byte[] El = { 13, 10 };
+        internal static readonly byte[] CrLf = { 13, 10 };
     }
 }

@@ -114,8 +114,8 @@ public sealed class LicenseDialogs
             // Goes through the global logger, which after startup is the session's.
             Serilog.Log.Error( new Exception( flex.exceptionStrings.message ), flex.exceptionStrings.warning );
 
-            var l = new FlexVerificationResultViewModel( appName, licenseVm.supportUrl, key, flex );
-            l.Show( dialogOwnerWindow );
+            var resultViewModel = new FlexVerificationResultViewModel( appName, licenseVm.supportUrl, key, flex );
+            resultViewModel.Show( dialogOwnerWindow );
             return false;
         }
         return true;

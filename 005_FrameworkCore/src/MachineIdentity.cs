@@ -48,18 +48,18 @@ public static class MachineIdentity
 				TryDelete(path);
 
 				// Per-attempt temp name, so concurrent writers never overwrite each other's bytes.
-				var id2 = Guid.NewGuid();
+				var newId = Guid.NewGuid();
 				// The temp file sits in the target's directory, so the move is a rename within one
 				// folder.
 				var temp = Path.Combine(directory, "m." + Guid.NewGuid().ToString("N") + ".tmp");
 				try
 				{
-					File.WriteAllText(temp, id2.ToString());
+					File.WriteAllText(temp, newId.ToString());
 					// File.Move does not overwrite, so it throws if another writer got there
 					// first. The filter catches only that case; other I/O errors propagate after
 					// the temp file is removed.
 					File.Move(temp, path);
-					return id2;
+					return newId;
 				}
 				catch (IOException) when (File.Exists(path))
 				{
