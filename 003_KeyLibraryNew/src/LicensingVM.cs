@@ -314,10 +314,9 @@ public class LicensingVM : INotifyPropertyChanged {
             currentLicenseExpirationText = "expires";
             currentLicenseRenewLinkText = "renew subscription";
         }
-        DateTime date;
         // A parseable expiration is shortened to the culture's short date. Text that does not
         // parse is appended unchanged, and a null expiration leaves the sentence ending in "on ".
-        if (DateTime.TryParse(expiration, out date)) {
+        if (DateTime.TryParse(expiration, out var date)) {
             expiration = date.ToShortDateString();
         }
         currentLicenseExpirationText += " on " + expiration;
@@ -523,9 +522,9 @@ public class LicensingVM : INotifyPropertyChanged {
     void goToAutomaticActivationFailed(LicenseKey keyToActivate, string name, string email) {
         // Each value is URL-encoded so that spaces or '&' in a name cannot break the query. For
         // example, "Ann Lee" becomes "Ann+Lee".
-        string encodedKey = System.Net.WebUtility.UrlEncode(keyToActivate.RawKey);
-        string encodedName = System.Net.WebUtility.UrlEncode(name);
-        string encodedEmail = System.Net.WebUtility.UrlEncode(email);
+        string encodedKey = WebUtility.UrlEncode(keyToActivate.RawKey);
+        string encodedName = WebUtility.UrlEncode(name);
+        string encodedEmail = WebUtility.UrlEncode(email);
         WebActivationUrl = $"https://www.belrovel.com/activation.php?licenseKey={encodedKey}&name={encodedName}&email={encodedEmail}";
         Screen = LicensingScreens.AutomaticActivationFailed;
     }

@@ -108,7 +108,7 @@ public sealed class LicenseDialogs
     public bool CheckFlexLicense( object dialogOwnerWindow, string? key, string? name, string? email, string? machineId, string? product ) {
         // Run on a thread-pool thread, so blocking on the result here cannot deadlock against
         // the UI thread's synchronization context
-        var flex = System.Threading.Tasks.Task.Run( () => { return new KeyLibrary.FlexValidator().VerifyFlexLicense( key, name, email, machineId, product ); } ).GetAwaiter().GetResult();
+        var flex = Task.Run( () => new KeyLibrary.FlexValidator().VerifyFlexLicense( key, name, email, machineId, product ) ).GetAwaiter().GetResult();
 
         if ( flex.returnCode != 200 ) {
             // Goes through the global logger, which after startup is the session's.
@@ -198,10 +198,7 @@ public sealed class LicenseDialogs
             return null;
         }
 
-        var licenseString = licenseVm.Licensing.CurrentLicenseKey;
-        if ( licenseString == null ) {
-            licenseString = "";
-        }
+        var licenseString = licenseVm.Licensing.CurrentLicenseKey ?? "";
 
         var activationId = licenseVm.Licensing.CurrentLicenseActivationId ?? "";
 
